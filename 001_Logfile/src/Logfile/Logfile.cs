@@ -3,9 +3,9 @@ using System.Text;
 using System.IO;
 using System.Reflection;
 
-namespace Logfile
+namespace elberio
 {
-  class Logfile
+  public class Logfile
   {
     private int geloeschteDateien = 0;
     private long dateigroesse = 0;
@@ -49,7 +49,7 @@ namespace Logfile
         pfad = Directory.GetCurrentDirectory() + "\\" + pfad;
       }
 
-      string vLaufwerk = pfad.Substring(0, 2);
+      string vLaufwerk = pfad.Substring(0, pfad.IndexOf(":") + 1);
 
       dateiname = pfad.Substring(pfad.LastIndexOf("\\") + 1);
 
@@ -62,7 +62,7 @@ namespace Logfile
       }
       else
       {
-        pfad = pfad.Substring(2);
+        pfad = pfad.Substring(vLaufwerk.Length);
       }
 
       string vRest = pfad.Substring(1, pfad.LastIndexOf("\\") - 1);
@@ -130,6 +130,7 @@ namespace Logfile
       {
         if (dateigroesse > maxDateigroesse && maxDateigroesse > 0)
         {
+          dateigroesse = 0;
           DirectoryInfo vLogverzeichnis = new DirectoryInfo(logVerzeichnis);
           FileInfo[] alteLogdateien = vLogverzeichnis.GetFiles(dateiname.Substring(0, dateiname.IndexOf(".")) + "_old*.*");
           FileInfo[] logdateien = vLogverzeichnis.GetFiles(dateiname);
@@ -186,6 +187,18 @@ namespace Logfile
           dateigroesse = 0;
         }
       }
+    }
+
+    //  Protokolliert den Eintritt in eine Methode
+    public void AnfangMethode(string methode)
+    {
+      Schreiben(":INF:", "--> " + methode);
+    }
+
+    //  Protokolliert das Verlassen einer Methode
+    public void EndeMethode(string methode)
+    {
+      Schreiben(":INF:", "<-- " + methode);
     }
 
     //  Methode zum Löschen der alten Logfiles

@@ -6,12 +6,13 @@ using System.Text;
 using System.Reflection;
 using System.Diagnostics;
 using System.Threading;
+using elberio;
 
 namespace Updater
 {
   internal class Program
   {
-    private static Logfile.Logfile oLog = new Logfile.Logfile(Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location) + "\\Updater.log");
+    private static Logfile oLog = new Logfile(Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location) + "\\Updater.log");
     static void Main(string[] args)
     {
       bool istAktiv;
@@ -107,12 +108,12 @@ namespace Updater
             }
 
             //  Zielordner prüfen und ggf. anlegen.
-            VerzeichnisPruefen(vZielordner);
+            Franks.VerzeichnisPruefen(vZielordner);
 
 
             oLog.Schreiben(":INF:", "Update-Paket wird entpackt...");
 
-            string vZielordnerVoll = Path.GetFullPath(vZielordner).TrimEnd('\\', '/') + "\\";
+            string vZielordnerVoll = Path.GetFullPath(vZielordner).TrimEnd('\\', '/') + Path.DirectorySeparatorChar;
 
             using (ZipArchive archive = ZipFile.OpenRead(vUpdatePaket))
             {
@@ -194,7 +195,7 @@ namespace Updater
               if (File.Exists(vZielordner + "\\" + vStartAnwendung))
               {
                 oLog.Schreiben(":INF:", "Anwendung " + vZielordner + "\\" + vStartAnwendung + " wird wieder gestartet...");
-                Process.Start(vZielordner + "\\" + vStartAnwendung);
+                Process.Start(Path.GetFullPath(vZielordner + "\\" + vStartAnwendung));
               }
               else
               {
@@ -211,6 +212,7 @@ namespace Updater
         }
         catch (Exception ex)
         {
+          oLog.ZeitstempelAusgeben = true;
           oLog.Schreiben(":ERR:", ex.ToString());
         }
         finally
@@ -224,36 +226,6 @@ namespace Updater
       {
         oLog.Schreiben(":WRN:", "Der Updater darf nicht mehrmals gestartet werden.");
       }
-    }
-
-    private static string VerzeichnisPruefen(string zielordner)
-    {
-      //  Pfade wie %ProgramData%\\meinordner müssen geändert werden
-      StringBuilder pfad = new StringBuilder();
-      if (zielordner.StartsWith("%"))
-      {
-        pfad.Append(Environment.ExpandEnvironmentVariables(zielordner.Substring(0, zielordner.LastIndexOf("%") + 1)));
-        pfad.Append(zielordner.Substring(zielordner.LastIndexOf("%") + 1));
-        zielordner = pfad.ToString();
-        pfad.Clear();
-      }
-
-      if (zielordner.Substring(1, 1) == ":")
-      {
-        pfad.Append(zielordner.Substring(0, 2));
-        zielordner = zielordner.Substring(3);
-      }
-      string[] f = zielordner.Split('\\');
-      foreach (string p in f)
-      {
-        pfad.Append("\\" + p);
-        //  Nach jedem "\\" wird geprüft, ob der Ordner existiert, falls nicht, angelegt.
-        if (!Directory.Exists(pfad.ToString()))
-        {
-          Directory.CreateDirectory(pfad.ToString());
-        }
-      }
-      return pfad.ToString();
     }
   }
 }

@@ -1,0 +1,45 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using Xunit;
+
+namespace Tests
+{
+  //  Kopiert die Ausgabe eines Programms in einen neuen Ordner und startet es dort wie ein Benutzer mit mono.
+  static class Hilfe
+  {
+    public static string NeuerOrdner()
+    {
+      string ordner = Path.Combine(Path.GetTempPath(), "elberio-test-" + Guid.NewGuid().ToString("N"));
+      Directory.CreateDirectory(ordner);
+      return ordner;
+    }
+
+    //  projekt: Ordner des Projekts ab der Wurzel, z. B. 001_Logfile/src/Updater
+    public static string Kopie(string projekt)
+    {
+      DirectoryInfo test = new DirectoryInfo(Path.GetDirectoryName(typeof(Hilfe).Assembly.Location));
+      string quelle = Path.Combine(test.Parent.Parent.Parent.Parent.FullName, projekt, "bin", test.Parent.Name, test.Name);
+      string ziel = NeuerOrdner();
+      foreach (string datei in Directory.GetFiles(quelle, "*", SearchOption.AllDirectories))
+      {
+        string neu = Path.Combine(ziel, datei.Substring(quelle.Length + 1));
+        Directory.CreateDirectory(Path.GetDirectoryName(neu));
+        File.Copy(datei, neu);
+      }
+      return ziel;
+    }
+
+    public static void Starte(string ordner, string programm, params string[] argumente)
+    {
+      ProcessStartInfo info = new ProcessStartInfo("mono", "\"" + Path.Combine(ordner, programm) + "\" " + string.Join(" ", argumente));
+      info.UseShellExecute = false;
+      info.WorkingDirectory = ordner;
+      info.EnvironmentVariables["MONO_IOMAP"] = "all";
+      using (Process p = Process.Start(info))
+      {
+        Assert.True(p.WaitForExit(120000), programm + " endet nicht.");
+      }
+    }
+  }
+}
