@@ -21,13 +21,30 @@ namespace Tests
       DirectoryInfo test = new DirectoryInfo(Path.GetDirectoryName(typeof(Hilfe).Assembly.Location));
       string quelle = Path.Combine(test.Parent.Parent.Parent.Parent.FullName, projekt, "bin", test.Parent.Name, test.Name);
       string ziel = NeuerOrdner();
+      //  Nur das Programm selbst und seine Vorlagen, keine Logs oder Daten früherer Läufe
       foreach (string datei in Directory.GetFiles(quelle, "*", SearchOption.AllDirectories))
       {
-        string neu = Path.Combine(ziel, datei.Substring(quelle.Length + 1));
-        Directory.CreateDirectory(Path.GetDirectoryName(neu));
-        File.Copy(datei, neu);
+        string name = datei.Substring(quelle.Length + 1);
+        if ((!name.Contains("/") && !name.EndsWith(".log")) || name.StartsWith("Deploy/"))
+        {
+          Directory.CreateDirectory(Path.GetDirectoryName(Path.Combine(ziel, name)));
+          File.Copy(datei, Path.Combine(ziel, name));
+        }
       }
       return ziel;
+    }
+
+    //  Liest eine Datei, die ein laufendes Programm noch schreiben kann
+    public static string Lies(string datei)
+    {
+      if (!File.Exists(datei))
+      {
+        return "";
+      }
+      using (StreamReader sr = new StreamReader(new FileStream(datei, FileMode.Open, FileAccess.Read, FileShare.ReadWrite)))
+      {
+        return sr.ReadToEnd();
+      }
     }
 
     public static void Starte(string ordner, string programm, params string[] argumente)

@@ -99,7 +99,7 @@ namespace WDRDroid
 
           if (parameter.IndexOf("collect:") > -1)
           {
-            string quelltextHTML = WebseiteLaden("https://www1.wdr.de/mediathek/audio/hoerspiel-speicher/index.html");
+            string quelltextHTML = WebseiteLaden(cEinstellungen["url"] + "index.html");
             int maxSeitenzahl = AnzahlWebseitenErmitteln(quelltextHTML);
 
             while (!exitWDRDroid)
@@ -123,7 +123,7 @@ namespace WDRDroid
               {
                 break;
               }
-              quelltextHTML = WebseiteLaden("https://www1.wdr.de/mediathek/audio/hoerspiel-speicher/wdr_hoerspielspeicher150~_pageaudio-" + seitennr.ToString() + "_type-audio.html");
+              quelltextHTML = WebseiteLaden(cEinstellungen["url"] + "wdr_hoerspielspeicher150~_pageaudio-" + seitennr.ToString() + "_type-audio.html");
             }
           }
 
@@ -528,6 +528,11 @@ namespace WDRDroid
       EinstellungenPruefen(sbSchluessel.ToString(), "dirdata", "Data", Environment.ExpandEnvironmentVariables("%APPDATA%") + @"\WDRDroid");
       EinstellungenPruefen(sbSchluessel.ToString(), "dirlog", "Logs", Environment.ExpandEnvironmentVariables("%TEMP%") + @"\WDRDroid");
       EinstellungenPruefen(sbSchluessel.ToString(), "dirmp3", "MP3s", Environment.GetFolderPath(Environment.SpecialFolder.MyMusic) + @"\WDRDroid");
+
+      if (!cEinstellungen.ContainsKey("url"))
+      {
+        cEinstellungen.Add("url", "https://www1.wdr.de/mediathek/audio/hoerspiel-speicher/");
+      }
     }
 
     private static void EinstellungenPruefen(string alleSchluessel, string schluessel, string ordner, string standardwert)
