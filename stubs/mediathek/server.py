@@ -10,14 +10,17 @@ import os
 import ssl
 import subprocess
 import sys
+import uuid
 
 hier = os.path.dirname(os.path.abspath(__file__))
 zertifikat = os.path.join(hier, 'cert.pem')
 schluessel = os.path.join(hier, 'key.pem')
 
+# Each certificate gets its own subject: cert-sync files certificates under the hash of the subject, and
+# a new one under the hash of an older one leaves Mono's store without either.
 if not os.path.exists(zertifikat):
     subprocess.run(['openssl', 'req', '-x509', '-newkey', 'rsa:2048', '-nodes', '-days', '365',
-                    '-keyout', schluessel, '-out', zertifikat, '-subj', '/CN=localhost',
+                    '-keyout', schluessel, '-out', zertifikat, '-subj', '/CN=localhost/OU=' + uuid.uuid4().hex,
                     '-addext', 'subjectAltName=DNS:localhost'], check=True, stderr=subprocess.DEVNULL)
 subprocess.run(['cert-sync', '--user', zertifikat], check=True, stdout=subprocess.DEVNULL)
 
