@@ -1,7 +1,7 @@
 #!/usr/bin/env python3
 """Stand-in for the radio-play archive's web pages (the Mediathek that WDRDroid reads), for tries and
 tests on this machine: a static HTTPS file server on 127.0.0.1:8443 serving the folder site/ beside this
-file, or the folder given as the first argument. At start it makes a self-signed certificate for
+file. At start it makes a self-signed certificate for
 localhost (cert.pem, key.pem beside this file) if none is there, and trusts it for Mono with
 `cert-sync --user`."""
 import functools
@@ -9,7 +9,6 @@ import http.server
 import os
 import ssl
 import subprocess
-import sys
 import uuid
 
 hier = os.path.dirname(os.path.abspath(__file__))
@@ -24,7 +23,7 @@ if not os.path.exists(zertifikat):
                     '-addext', 'subjectAltName=DNS:localhost'], check=True, stderr=subprocess.DEVNULL)
 subprocess.run(['cert-sync', '--user', zertifikat], check=True, stdout=subprocess.DEVNULL)
 
-ordner = sys.argv[1] if len(sys.argv) > 1 else os.path.join(hier, 'site')
+ordner = os.path.join(hier, 'site')
 server = http.server.ThreadingHTTPServer(
     ('127.0.0.1', 8443), functools.partial(http.server.SimpleHTTPRequestHandler, directory=ordner))
 kontext = ssl.SSLContext(ssl.PROTOCOL_TLS_SERVER)
