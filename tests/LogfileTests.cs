@@ -59,7 +59,7 @@ namespace Tests
     public void AlteLogsWerdenGeloeschtUndGezaehlt()
     {
       new Logfile(ordner + "\\test.log").Schreiben(":INF:", "heute");
-      foreach (string name in new[] { "test_2026-01-01.log", "test_old0001.log", "anderes.log" })
+      foreach (string name in new[] { "test_2026-01-01.log", "test_old0001.log", "anderes.log", "test.exe" })
       {
         File.WriteAllText(Datei(name), "alt");
         File.SetLastWriteTime(Datei(name), DateTime.Today.AddDays(-20));
@@ -70,6 +70,7 @@ namespace Tests
       Assert.False(File.Exists(Datei("test_2026-01-01.log")));
       Assert.False(File.Exists(Datei("test_old0001.log")));
       Assert.True(File.Exists(Datei("anderes.log")));
+      Assert.True(File.Exists(Datei("test.exe")));
       string[] zeilen = File.ReadAllLines(Datei("test.log"));
       Assert.EndsWith("\t:INF:\t2 logfiles deleted.", zeilen[zeilen.Length - 2]);
     }

@@ -1,3 +1,4 @@
+using System;
 using System.IO;
 using System.IO.Compression;
 using Xunit;
@@ -28,13 +29,26 @@ namespace Tests
       string updater = Hilfe.Kopie("001_Logfile/src/Updater");
       string ziel = Path.Combine(Hilfe.NeuerOrdner(), "Programm", "neu");
 
-      Hilfe.Starte(updater, "Updater.exe", "-u:" + Paket("oben.txt", "unter/", "unter/unten.txt"), "-z:" + ziel, "-a:Programm.exe", "-norestart");
+      Hilfe.Starte(updater, "Updater.exe", "-u:" + Paket("oben.txt", "unter/", "unter/unten.txt", "ohne/eintrag.txt"), "-z:" + ziel, "-a:Programm.exe", "-norestart");
 
       Assert.Equal("oben.txt", File.ReadAllText(Path.Combine(ziel, "oben.txt")));
       Assert.Equal("unter/unten.txt", File.ReadAllText(Path.Combine(ziel, "unter", "unten.txt")));
+      Assert.Equal("ohne/eintrag.txt", File.ReadAllText(Path.Combine(ziel, "ohne", "eintrag.txt")));
       string[] log = File.ReadAllLines(Path.Combine(updater, "Updater.log"));
       Assert.Equal("Update abgeschlossen.", log[log.Length - 2]);
       Assert.EndsWith("Bye bye.", log[log.Length - 1]);
+    }
+
+    [Fact]
+    public void ZielordnerMitUmgebungsvariable()
+    {
+      string updater = Hilfe.Kopie("001_Logfile/src/Updater");
+      string ordner = Hilfe.NeuerOrdner();
+      Environment.SetEnvironmentVariable("ELBERIO_ZIEL", ordner);
+
+      Hilfe.Starte(updater, "Updater.exe", "-u:" + Paket("oben.txt"), "\"-z:%ELBERIO_ZIEL%\\neu\"", "-a:Programm.exe", "-norestart");
+
+      Assert.Equal("oben.txt", File.ReadAllText(Path.Combine(ordner, "neu", "oben.txt")));
     }
 
     [Fact]

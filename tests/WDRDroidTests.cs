@@ -15,12 +15,12 @@ namespace Tests
     private string Log => Hilfe.Lies(Path.Combine(programm, "Logs", "WDRDroid.log"));
     private string MP3Ordner => Path.Combine(programm, "MP3s", DateTime.Now.ToString("yyyy-MM-dd"));
 
-    //  Schreibt die Vorlage aus Deploy mit der Adresse des Stand-ins nach ordner
-    private void Einstellungen(string ordner)
+    //  Schreibt die Vorlage aus Deploy mit der Adresse des Stand-ins (oder eines Unterordners seiner Seite) nach ordner
+    private void Einstellungen(string ordner, string unterordner = "")
     {
       string vorlage = File.ReadAllText(Path.Combine(programm, "Deploy", "WDRDroid.Settings.txt"));
       Directory.CreateDirectory(Path.Combine(programm, ordner));
-      File.WriteAllText(Path.Combine(programm, ordner, "WDRDroid.Settings.txt"), Regex.Replace(vorlage, "(?m)^url = .*$", "url = https://localhost:8443/"));
+      File.WriteAllText(Path.Combine(programm, ordner, "WDRDroid.Settings.txt"), Regex.Replace(vorlage, "(?m)^url = .*$", "url = https://localhost:8443/" + unterordner));
     }
 
     [Fact]
@@ -39,6 +39,14 @@ namespace Tests
       Assert.Contains("https://localhost:8443/audio/eins.mp3 wurde bereits früher hinzugefügt.", Log);
       Assert.Contains("0 MP3-URLs in die Datenbank eingefügt.", Log);
       Assert.Contains("Es stehen keine MP3s zum Download bereit.", Log);
+
+      //  Später stehen zwei neue Links vorn, die bekannten auf den Seiten 2 und 3: nur die neuen werden eingetragen.
+      int bisher = Log.Length;
+      Einstellungen("Data", "spaeter/");
+      Hilfe.Starte(programm, "WDRDroid.exe");
+
+      Assert.Contains("https://localhost:8443/audio/eins.mp3 wurde bereits früher hinzugefügt.", Log.Substring(bisher));
+      Assert.Contains("2 MP3s werden heruntergeladen...", Log.Substring(bisher));
       Assert.DoesNotContain(":ERR:", Log);
     }
 

@@ -34,6 +34,11 @@ namespace WDRDroid
     /// nr = 1 is always the first link on the first page.
     /// </summary>
     private static int maxNr = 0;
+    /// <summary>
+    /// The first link of the most recent earlier run, looked up on the first page only. From page 2 on,
+    /// the newest run in the table is this one, so a new lookup would find this run's own first link.
+    /// </summary>
+    private static string mp3url = "Keine Daten";
 
 
     static void Main(string[] args)
@@ -303,7 +308,6 @@ namespace WDRDroid
 
       SQLiteCommand cmdDB = new SQLiteCommand(cnWDRDroid);
       int zeitstempel = -1;
-      string mp3url = "Keine Daten";
 
       //### Ermittle die maximale "zaehler"-Nummer
       int maxZaehler = 0;
@@ -340,8 +344,8 @@ namespace WDRDroid
 
       oLog.Schreiben(":INF:", "Am " + UnixTimestamp.InDatum(zeitstempel).ToString() + " wurde WDRDroid zuletzt ausgeführt.");
 
-      //### Wenn zeitstempel = -1, dann ist die Datenbank leer, ansonsten Ermittle die letzte "mp3url" in der Datenbank
-      if (zeitstempel != -1)
+      //### Wenn zeitstempel = -1, dann ist die Datenbank leer, ansonsten Ermittle auf der ersten Seite die letzte "mp3url" in der Datenbank
+      if (zeitstempel != -1 && maxNr == 0)
       {
         // Picks the first link of the most recent run. This works because nr = 1 marks the first
         // link on the first page, and the page lists the newest entries first.

@@ -215,7 +215,8 @@ namespace elberio
           dateigroesse = datei.Length;
         }
 
-        if (datei.Name.StartsWith(dateiname.Substring(0, dateiname.LastIndexOf("."))))
+        //  Nur Logdateien: neben dem Log liegende Dateien gleichen Namens (z. B. Updater.exe) bleiben
+        if (datei.Name.StartsWith(dateiname.Substring(0, dateiname.LastIndexOf("."))) && datei.Extension == Path.GetExtension(dateiname))
         {
           //  Wenn das Log älter als "tage" sind, wird es gelöscht+
           int k = DateTime.Today.Subtract(datei.CreationTime.Date).Days;

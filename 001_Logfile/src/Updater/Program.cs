@@ -107,7 +107,8 @@ namespace Updater
               }
             }
 
-            //  Zielordner prüfen und ggf. anlegen.
+            //  Zielordner prüfen und ggf. anlegen; entpackt wird in den Ordner mit aufgelösten %Variablen%.
+            vZielordner = Environment.ExpandEnvironmentVariables(vZielordner);
             Franks.VerzeichnisPruefen(vZielordner);
 
 
@@ -143,6 +144,8 @@ namespace Updater
                 {
                   oLog.Schreiben(":INF:", "Entpacke " + vDatei + "...");
 
+                  //  Ein Paket muss keine Ordnereinträge enthalten.
+                  Directory.CreateDirectory(Path.GetDirectoryName(vDatei));
                   entry.ExtractToFile(vDatei, true);
                   oLog.Schreiben(":INF:", "OK.");
                 }
