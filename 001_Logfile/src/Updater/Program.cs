@@ -95,11 +95,11 @@ namespace Updater
               throw new Exception("Keine Anwendung angegeben.");
             }
 
-            var process1 = Process.GetProcessesByName(vStartAnwendung.Substring(0, vStartAnwendung.LastIndexOf(".")));
-            if (process1.Length > 0)
+            var vAnwendungsprozesse = Process.GetProcessesByName(vStartAnwendung.Substring(0, vStartAnwendung.LastIndexOf(".")));
+            if (vAnwendungsprozesse.Length > 0)
             {
-              oLog.Schreiben(":INF:", process1.Length.ToString() + " Prozesse gefunden:");
-              foreach (var item in process1)
+              oLog.Schreiben(":INF:", vAnwendungsprozesse.Length.ToString() + " Prozesse gefunden:");
+              foreach (var item in vAnwendungsprozesse)
               {
                 oLog.Schreiben(":INF:", "Prozess:" + item.ProcessName + "\tID:" + item.Id);
                 item.WaitForExit();
@@ -161,11 +161,11 @@ namespace Updater
                 oLog.Schreiben(":INF:", vZielordner + "\\" + vPostUpdate + " wird ausgeführt...");
                 Process.Start(vZielordner + "\\" + vPostUpdate);
 
-                var process = Process.GetProcessesByName(vPostUpdate.Substring(0, vPostUpdate.LastIndexOf(".")));
-                if (process.Length > 0)
+                var vPostUpdateProzesse = Process.GetProcessesByName(vPostUpdate.Substring(0, vPostUpdate.LastIndexOf(".")));
+                if (vPostUpdateProzesse.Length > 0)
                 {
-                  oLog.Schreiben(":INF:", process.Length.ToString() + " Prozesse gefunden:");
-                  foreach (var item in process)
+                  oLog.Schreiben(":INF:", vPostUpdateProzesse.Length.ToString() + " Prozesse gefunden:");
+                  foreach (var item in vPostUpdateProzesse)
                   {
                     oLog.Schreiben(":INF:", "Prozess:" + item.ProcessName + "\tID:" + item.Id);
                     item.WaitForExit();
