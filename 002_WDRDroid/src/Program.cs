@@ -20,7 +20,7 @@ namespace WDRDroid
     private static Dictionary<string, string> cEinstellungen = new Dictionary<string, string>();
     private static SQLiteConnection cnWDRDroid = new SQLiteConnection();
     private static Logfile oLog;
-    private static Logfile oLog2;
+    private static Logfile oLogWebresponse;
     private static List<string> cMP3Liste = new List<string>();
     private static bool exitLoop = false;
     private static bool exitWDRDroid = false;
@@ -53,7 +53,7 @@ namespace WDRDroid
         EinstellungenLesen();
         oLog = new Logfile(cEinstellungen["dirlog"] + @"\WDRDroid.log");
         // The raw server responses go to a separate log that starts a new file each day.
-        oLog2 = new Logfile(cEinstellungen["dirlog"] + @"\Webresponse_" + DateTime.Now.Year.ToString() + "-" + DateTime.Now.Month.ToString().PadLeft(2, '0') + "-" + DateTime.Now.Day.ToString().PadLeft(2, '0') + ".log");
+        oLogWebresponse = new Logfile(cEinstellungen["dirlog"] + @"\Webresponse_" + DateTime.Now.Year.ToString() + "-" + DateTime.Now.Month.ToString().PadLeft(2, '0') + "-" + DateTime.Now.Day.ToString().PadLeft(2, '0') + ".log");
 
         Assembly oAssembly = Assembly.GetEntryAssembly();
         AssemblyName oAssemblyName = oAssembly.GetName();
@@ -264,7 +264,7 @@ namespace WDRDroid
 
       oLog.Schreiben(":INF:", "Content-Length: " + quelltextHTML.Length.ToString());
       // The full HTML of every page is written here, so this log grows with each page loaded.
-      oLog2.Schreiben(":INF:", "Antwort vom Server:\n" + quelltextHTML);
+      oLogWebresponse.Schreiben(":INF:", "Antwort vom Server:\n" + quelltextHTML);
 
       oLog.EndeMethode("WebseiteLaden");
       return quelltextHTML;
