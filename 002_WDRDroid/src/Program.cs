@@ -493,32 +493,32 @@ namespace WDRDroid
 
     private static void EinstellungenLesen()
     {
-      string cSettings = Franks.VerzeichnisPruefen(Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location) + @"\Data") + @"\WDRDroid.Settings.txt";
-      string sTag;
+      string sEinstellungsdatei = Franks.VerzeichnisPruefen(Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location) + @"\Data") + @"\WDRDroid.Settings.txt";
+      string sZeile;
 
-      if (!File.Exists(cSettings))
+      if (!File.Exists(sEinstellungsdatei))
       {
         // On first run, the template settings file from the Deploy folder is copied into Data.
-        FileInfo fiSingle = new FileInfo(Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location) + @"\Deploy\WDRDroid.Settings.txt");
-        fiSingle.CopyTo(cSettings);
+        FileInfo fiVorlage = new FileInfo(Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location) + @"\Deploy\WDRDroid.Settings.txt");
+        fiVorlage.CopyTo(sEinstellungsdatei);
       }
 
       StringBuilder sbSchluessel = new StringBuilder();
 
-      if (File.Exists(cSettings))
+      if (File.Exists(sEinstellungsdatei))
       {
         cEinstellungen.Clear();
 
-        StreamReader sr = new StreamReader(cSettings);
-        while ((sTag = sr.ReadLine()) != null)
+        StreamReader sr = new StreamReader(sEinstellungsdatei);
+        while ((sZeile = sr.ReadLine()) != null)
         {
           //### Kommentare und leere Zeilen überlesen
-          if ((!sTag.StartsWith("#")) && (sTag.Length > 0))
+          if ((!sZeile.StartsWith("#")) && (sZeile.Length > 0))
           {
             // The key is the text before the first "=", trimmed and lower-cased. A line without
             // "=" makes Substring throw, and a repeated key makes Add throw.
-            string schluessel = sTag.Substring(0, sTag.IndexOf("=")).Trim(' ').ToLower();
-            string wert = sTag.Substring(sTag.IndexOf("=") + 1).Trim(' ');
+            string schluessel = sZeile.Substring(0, sZeile.IndexOf("=")).Trim(' ').ToLower();
+            string wert = sZeile.Substring(sZeile.IndexOf("=") + 1).Trim(' ');
 
             cEinstellungen.Add(schluessel, wert);
             // The keys are also collected as a ":"-separated string, which EinstellungenPruefen
