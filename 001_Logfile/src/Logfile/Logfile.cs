@@ -159,7 +159,6 @@ namespace elberio
         vLogdatei.Refresh();
         vLogdatei.CreationTime = DateTime.Now;
         erstelltAm = DateTime.Today;
-        DateTime vErstellungszeit = vLogdatei.CreationTime;
       }
 
       using (StreamWriter vStreamwriter = File.AppendText(pfad))
