@@ -218,9 +218,9 @@ namespace elberio
         if (datei.Name.StartsWith(dateiname.Substring(0, dateiname.LastIndexOf("."))) && datei.Extension == Path.GetExtension(dateiname))
         {
           //  Wenn das Log älter als "tage" sind, wird es gelöscht+
-          int k = DateTime.Today.Subtract(datei.CreationTime.Date).Days;
+          int vAlterInTagen = DateTime.Today.Subtract(datei.CreationTime.Date).Days;
 
-          if (k > tage)
+          if (vAlterInTagen > tage)
           {
             datei.Delete();
             geloeschteDateien++;
